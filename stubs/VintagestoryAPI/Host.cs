@@ -80,7 +80,6 @@ public class GameApi(EnumAppSide side) : ICoreClientAPI, ICoreServerAPI
     public ClientInput Input { get; } = new();
     public bool IsGamePaused { get; set; }
     public readonly List<string> Chat = new();
-    public readonly HashSet<GlKeys> KeysHeld = new();
     public readonly List<ModSystem> Systems = new();
 
     public void ShowChatMessage(string message)
@@ -141,15 +140,18 @@ public class GameApi(EnumAppSide side) : ICoreClientAPI, ICoreServerAPI
             if (bound == key) Input.Handlers[code](new KeyCombination());
     }
 
-    // One client frame: the movement controls from the keys held, as the game's input does, then the tick listeners.
+    // A movement key goes down or up; the control it drives sticks until the next change.
+    public void HoldKey(GlKeys key, bool down)
+    {
+        if (World.Player?.Entity.Controls is not { } controls) return;
+        if (key == GlKeys.W) controls.Forward = down;
+        if (key == GlKeys.S) controls.Backward = down;
+        if (key == GlKeys.LControl) controls.Sprint = down;
+    }
+
+    // One client frame: the tick listeners.
     public void Frame(float dt = 0.02f)
     {
-        if (World.Player?.Entity.Controls is { } controls)
-        {
-            controls.Forward = KeysHeld.Contains(GlKeys.W);
-            controls.Backward = KeysHeld.Contains(GlKeys.S);
-            controls.Sprint = KeysHeld.Contains(GlKeys.LControl);
-        }
         foreach (var onTick in Event.TickListeners.Values.ToList()) onTick(dt);
     }
 }

@@ -57,7 +57,7 @@ public class ModTests : IDisposable
         Assert.True(controls.Forward && controls.Sprint);
         client.PressKey(GlKeys.O);
         client.Frame();
-        Assert.False(controls.Forward);
+        Assert.False(controls.Forward || controls.Sprint);
         Assert.Equal(new[] { "Auto-walk on", "Auto-run on", "Auto-move off" }, client.Chat);
     }
 
@@ -67,13 +67,15 @@ public class ModTests : IDisposable
         var client = Load(EnumAppSide.Client);
         var player = client.JoinPlayer();
         client.PressKey(GlKeys.O);
-        client.KeysHeld.Add(GlKeys.S);
         client.Frame();
-        client.KeysHeld.Clear();
+        client.HoldKey(GlKeys.S, true);
+        client.Frame();
+        client.HoldKey(GlKeys.S, false);
         client.Frame();
         Assert.False(player.Entity.Controls.Forward);
 
         client.PressKey(GlKeys.O);
+        client.Frame();
         player.Entity.MountedOn = new object();
         client.Frame();
         player.Entity.MountedOn = null;
@@ -81,6 +83,7 @@ public class ModTests : IDisposable
         Assert.False(player.Entity.Controls.Forward);
 
         client.PressKey(GlKeys.O);
+        client.Frame();
         client.Event.PlayerDeath!(player);
         client.Frame();
         Assert.False(player.Entity.Controls.Forward);
