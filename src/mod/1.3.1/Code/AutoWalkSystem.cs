@@ -79,6 +79,8 @@ public class AutoWalkSystem : ModSystem
     private void SetMode(AutoMoveMode mode, bool announce)
     {
         _mode = mode;
+        if (mode == AutoMoveMode.Off && _capi?.World.Player?.Entity is { } entity)
+            entity.Controls.Forward = entity.Controls.Sprint = false;
 
         if (!announce || _capi == null) return;
 
