@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -80,8 +79,7 @@ public class CMMobilityModSystem : ModSystem
         {
             if (block?.Code == null || block.Id == 0) continue;
 
-            var code = block.Code;
-            var path = code.Path;
+            var path = block.Code.Path;
 
             if (IsNaturalTrunkPath(path))
             {
