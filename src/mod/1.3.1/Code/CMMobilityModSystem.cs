@@ -183,16 +183,16 @@ public class CMMobilityModSystem : ModSystem
 
         // Step 1 - block-level "body in climbable" test for both stance
         // blocks, vanilla climbables only.
-        var tmp = new BlockPos(x, yFace, z, pos.Dimension);
-        var blockFace = accessor.GetBlock(tmp);
-        if (blockFace.IsClimbable(tmp) && ClassifyBlock(blockFace) == WallKind.Vanilla)
+        var blockPos = new BlockPos(x, yFace, z, pos.Dimension);
+        var blockFace = accessor.GetBlock(blockPos);
+        if (blockFace.IsClimbable(blockPos) && ClassifyBlock(blockFace) == WallKind.Vanilla)
         {
             return WallKind.Vanilla;
         }
 
-        tmp.Y = yUpper;
-        var blockUpper = accessor.GetBlock(tmp);
-        if (blockUpper.IsClimbable(tmp) && ClassifyBlock(blockUpper) == WallKind.Vanilla)
+        blockPos.Y = yUpper;
+        var blockUpper = accessor.GetBlock(blockPos);
+        if (blockUpper.IsClimbable(blockPos) && ClassifyBlock(blockUpper) == WallKind.Vanilla)
         {
             return WallKind.Vanilla;
         }
@@ -201,13 +201,13 @@ public class CMMobilityModSystem : ModSystem
         int fwdX = x + facing.Normali.X;
         int fwdZ = z + facing.Normali.Z;
 
-        tmp.Set(fwdX, yFace, fwdZ);
-        var fwdClimbableFace = accessor.GetBlock(tmp).IsClimbable(tmp);
-        var forwardKindFace = fwdClimbableFace ? ClassifyBlock(accessor.GetBlock(tmp)) : WallKind.None;
+        blockPos.Set(fwdX, yFace, fwdZ);
+        var fwdClimbableFace = accessor.GetBlock(blockPos).IsClimbable(blockPos);
+        var forwardKindFace = fwdClimbableFace ? ClassifyBlock(accessor.GetBlock(blockPos)) : WallKind.None;
 
-        tmp.Y = yUpper;
-        var fwdClimbableUpper = accessor.GetBlock(tmp).IsClimbable(tmp);
-        var forwardKindUpper = fwdClimbableUpper ? ClassifyBlock(accessor.GetBlock(tmp)) : WallKind.None;
+        blockPos.Y = yUpper;
+        var fwdClimbableUpper = accessor.GetBlock(blockPos).IsClimbable(blockPos);
+        var forwardKindUpper = fwdClimbableUpper ? ClassifyBlock(accessor.GetBlock(blockPos)) : WallKind.None;
 
         if (forwardKindFace == WallKind.Rock && forwardKindUpper == WallKind.Rock) return WallKind.Rock;
         if (forwardKindFace == WallKind.Tree && forwardKindUpper == WallKind.Tree) return WallKind.Tree;
@@ -220,15 +220,15 @@ public class CMMobilityModSystem : ModSystem
         {
             if (forwardKindFace == WallKind.Rock)
             {
-                tmp.Y = yFace - 1;
-                var b = accessor.GetBlock(tmp);
-                if (b.IsClimbable(tmp) && ClassifyBlock(b) == WallKind.Rock) return WallKind.Rock;
+                blockPos.Y = yFace - 1;
+                var blockBelow = accessor.GetBlock(blockPos);
+                if (blockBelow.IsClimbable(blockPos) && ClassifyBlock(blockBelow) == WallKind.Rock) return WallKind.Rock;
             }
             if (forwardKindFace == WallKind.Tree)
             {
-                tmp.Y = yFace - 1;
-                var b = accessor.GetBlock(tmp);
-                if (b.IsClimbable(tmp) && ClassifyBlock(b) == WallKind.Tree) return WallKind.Tree;
+                blockPos.Y = yFace - 1;
+                var blockBelow = accessor.GetBlock(blockPos);
+                if (blockBelow.IsClimbable(blockPos) && ClassifyBlock(blockBelow) == WallKind.Tree) return WallKind.Tree;
             }
         }
 
